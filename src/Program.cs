@@ -9,6 +9,27 @@ using PacketlossMonitor.ViewModels;
 namespace PacketlossMonitor
 {
     /// <summary>
+    /// Starts the window and tray, or with --headless the monitor engine alone as a Windows
+    /// service (the About screen installs the exe that way).
+    /// </summary>
+    public static class Program
+    {
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            if (args.Contains("--headless"))
+            {
+                ServiceBase.Run(new WindowsServiceHost());
+                return;
+            }
+
+            var app = new App();
+            app.InitializeComponent();
+            app.Run();
+        }
+    }
+
+    /// <summary>
     /// Windows Service entry point for the Packet Loss Monitor.
     ///
     /// Writes diagnostics to monitor.log alongside the executable.
