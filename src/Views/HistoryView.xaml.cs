@@ -434,8 +434,8 @@ public partial class HistoryView : UserControl
         try
         {
             var message = new MimeMessage();
-            // Username serves as the sender address when FromAddress is null.
-            message.From.Add(new MailboxAddress("Contoso Networks Monitor", config.Smtp.FromAddress ?? config.Smtp.Username));
+            // Username serves as the sender address when FromAddress is blank.
+            message.From.Add(new MailboxAddress("Contoso Networks Monitor", string.IsNullOrWhiteSpace(config.Smtp.FromAddress) ? config.Smtp.Username : config.Smtp.FromAddress));
             // MailboxAddress.Parse throws on a malformed address, which the catch turns into
             // false.
             foreach (string recipient in config.Recipients)
