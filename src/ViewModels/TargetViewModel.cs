@@ -250,6 +250,12 @@ public partial class TargetViewModel : ObservableObject
     partial void OnAvgLatencyMsChanged(double? value)
     { OnPropertyChanged(nameof(AvgLatencyDisplay)); OnPropertyChanged(nameof(MinMaxDisplay)); OnPropertyChanged(nameof(LatencyOrNoResponse)); }
 
+    partial void OnMinLatencyMsChanged(double? value) =>
+        OnPropertyChanged(nameof(MinMaxDisplay));
+
+    partial void OnMaxLatencyMsChanged(double? value) =>
+        OnPropertyChanged(nameof(MinMaxDisplay));
+
     partial void OnPacketLossPercentChanged(double value) =>
         OnPropertyChanged(nameof(LatencyOrNoResponse));
 

@@ -95,11 +95,11 @@ public partial class TargetCompareWindow : Window
         => vm.RollingHistory.CollectionChanged -= OnHistoryChanged;
 
     /// <summary>
-    /// Dispatcher.Invoke runs the redraw on the UI thread and blocks the thread that raised the
-    /// change until it finishes. Every history change rebuilds every section.
+    /// Dispatcher.InvokeAsync queues the redraw on the UI thread, so it runs once PushDataPoint
+    /// has finished and the analytics are refreshed. Every history change rebuilds every section.
     /// </summary>
     private void OnHistoryChanged(object? sender, NotifyCollectionChangedEventArgs e)
-        => Dispatcher.Invoke(RedrawAll);
+        => Dispatcher.InvokeAsync(RedrawAll);
 
     private void OnWindowClosed(object? sender, EventArgs e)
     {
