@@ -133,7 +133,7 @@ public class HistoryService
         {
             return File.ReadAllLines(_historyPath)
                 .Skip(1)
-                .Select(l => l.Split(',').ElementAtOrDefault(1) ?? "")
+                .Select(l => SplitCsv(l).ElementAtOrDefault(1) ?? "")
                 .Where(n => !string.IsNullOrWhiteSpace(n))
                 .Distinct()
                 .OrderBy(n => n)
@@ -182,15 +182,15 @@ public class HistoryService
     {
         try
         {
-            var parts = line.Split(',');
+            var parts = SplitCsv(line);
             if (parts.Length < 11) return null;
             // A number that does not parse becomes 0 for loss and counts, or null for latency, so
             // the row is kept.
             return new HistoryEntry
             {
                 Timestamp       = parts[0].Trim('"'),
-                TargetName      = parts[1].Trim('"'),
-                Host            = parts[2].Trim('"'),
+                TargetName      = parts[1],
+                Host            = parts[2],
                 Status          = parts[3].Trim('"'),
                 PacketLossPct   = double.TryParse(parts[4],
                     System.Globalization.NumberStyles.Float,
@@ -211,6 +211,29 @@ public class HistoryService
             };
         }
         catch { return null; }
+    }
+
+    private static string[] SplitCsv(string line)
+    {
+        // Reads fields as CsvEscape writes them: a quoted field is one field without its outer
+        // quotes, and a doubled quote inside it is one quote. Example: "a""b,c",x gives a"b,c and x.
+        var fields = new List<string>();
+        var field  = new System.Text.StringBuilder();
+        bool quoted = false;
+        for (int i = 0; i < line.Length; i++)
+        {
+            char c = line[i];
+            if (quoted && c == '"' && i + 1 < line.Length && line[i + 1] == '"')
+            { field.Append('"'); i++; }
+            else if (c == '"')
+                quoted = !quoted;
+            else if (c == ',' && !quoted)
+            { fields.Add(field.ToString()); field.Clear(); }
+            else
+                field.Append(c);
+        }
+        fields.Add(field.ToString());
+        return fields.ToArray();
     }
 
     private static string CsvEscape(string value)

@@ -29,10 +29,18 @@ public class HistoryServiceTests : TempFolderTest
     public void Checks_are_appended_and_read_back_oldest_first()
     {
         var history = WriteSample();
+        // Names with a comma or a quote are written quoted and read back as written.
+        history.WriteEvent(new() { Name = "Router, main office", Host = "10.0.0.1" }, Ping(5, 12, 19), "ALERT", true);
+        history.WriteEvent(new() { Name = "Edge \"B\"", Host = "edge" }, Ping(0, 8, 20), "OK", false);
 
         var rows = history.ReadRecent();
 
-        Assert.Equal(new[] { "OK", "WARNING", "ALERT", "ALERT" }, rows.Select(r => r.Status));
+        Assert.Equal(new[] { "OK", "WARNING", "ALERT", "ALERT", "ALERT", "OK" }, rows.Select(r => r.Status));
+        Assert.Equal(("Router, main office", "10.0.0.1", 5.0, 12.0, 19, true),
+            (rows[4].TargetName, rows[4].Host, rows[4].PacketLossPct, rows[4].LatencyAvgMs, rows[4].PacketsReceived, rows[4].AlertSent));
+        Assert.Equal(("Edge \"B\"", "edge", 20), (rows[5].TargetName, rows[5].Host, rows[5].PacketsReceived));
+        Assert.Equal(1, history.GetSummary("Router, main office").TotalChecks);
+        Assert.Equal(new[] { "DNS", "Edge \"B\"", "Router", "Router, main office" }, history.GetTargetNames());
         var warning = rows[1];
         Assert.Equal(("DNS", "dns.example.test", 10.0, 18, false),
             (warning.TargetName, warning.Host, warning.PacketLossPct, warning.PacketsReceived, warning.AlertSent));
@@ -45,7 +53,7 @@ public class HistoryServiceTests : TempFolderTest
             System.Globalization.DateTimeStyles.None, out _));
 
         var lines = File.ReadAllLines(Path.Combine(Folder, "history.csv"));
-        Assert.Equal(5, lines.Length);
+        Assert.Equal(7, lines.Length);
         Assert.Single(lines, l => l.StartsWith("timestamp,"));
     }
 
