@@ -81,6 +81,23 @@ public class HistoryService
         }
     }
 
+    /// <summary>Drop the oldest rows so at most maxRows stay below the header.</summary>
+    public void TrimToMaxRows(int maxRows)
+    {
+        lock (_lock)
+        {
+            try
+            {
+                if (!File.Exists(_historyPath)) return;
+                var lines = File.ReadAllLines(_historyPath);
+                if (lines.Length - 1 <= maxRows) return;
+                File.WriteAllLines(_historyPath,
+                    lines.Take(1).Concat(lines.Skip(1).TakeLast(maxRows)));
+            }
+            catch { /* Don't crash monitor over a history write failure */ }
+        }
+    }
+
     // ── Read ──────────────────────────────────────────────────────────────
 
     /// <summary>Load the last N history entries, optionally filtered.</summary>

@@ -69,6 +69,9 @@ public class MonitorService : IDisposable
             await Task.WhenAll(targets.Select(t => CheckTargetAsync(t, config, ct)))
                       .ConfigureAwait(false);
 
+            // Keep history.csv within the History Max Rows setting.
+            _historyService.TrimToMaxRows(config.HistoryMaxRows);
+
             // Sleep for the remainder of the interval
             var elapsed  = (DateTime.Now - cycleStart).TotalSeconds;
             // The interval counts from the start of the cycle, so slow pings shorten the sleep.

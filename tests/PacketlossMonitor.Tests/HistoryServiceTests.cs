@@ -72,6 +72,23 @@ public class HistoryServiceTests : TempFolderTest
     }
 
     [Fact]
+    public void TrimToMaxRows_keeps_the_newest_rows_under_one_header()
+    {
+        var history = WriteSample();
+        var path = Path.Combine(Folder, "history.csv");
+        var before = File.ReadAllText(path);
+
+        history.TrimToMaxRows(4);
+        Assert.Equal(before, File.ReadAllText(path));
+
+        history.TrimToMaxRows(2);
+        Assert.Equal(new double[] { 100, 5 }, history.ReadRecent().Select(r => r.PacketLossPct));
+        var lines = File.ReadAllLines(path);
+        Assert.Equal(3, lines.Length);
+        Assert.StartsWith("timestamp,", lines[0]);
+    }
+
+    [Fact]
     public void Summary_counts_and_averages_leave_missing_latencies_out()
     {
         var history = WriteSample();
