@@ -318,6 +318,7 @@ namespace PacketlossMonitor
             // The icon is hidden before it is disposed, and the status icons are disposed only
             // after the NotifyIcon stops using them.
             _notifyIcon.Visible = false;
+            _notifyIcon.ContextMenuStrip?.Dispose();
             _notifyIcon.Dispose();
             _iconOk?.Dispose();
             _iconWarning?.Dispose();
@@ -341,24 +342,28 @@ namespace PacketlossMonitor
             var rect = new Rectangle(2, 0, e.Item.Width - 4, e.Item.Height);
             if (e.Item.Selected && e.Item.Enabled)
             {
-                e.Graphics.FillRectangle(new SolidBrush(HoverBg), rect);
+                using var brush = new SolidBrush(HoverBg);
+                e.Graphics.FillRectangle(brush, rect);
             }
             else
             {
-                e.Graphics.FillRectangle(new SolidBrush(MenuBg), rect);
+                using var brush = new SolidBrush(MenuBg);
+                e.Graphics.FillRectangle(brush, rect);
             }
         }
 
         protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs e)
         {
-            e.Graphics.FillRectangle(new SolidBrush(MenuBg), e.AffectedBounds);
+            using var brush = new SolidBrush(MenuBg);
+            e.Graphics.FillRectangle(brush, e.AffectedBounds);
         }
 
         protected override void OnRenderSeparator(ToolStripSeparatorRenderEventArgs e)
         {
             int y = e.Item.Height / 2;
             // The line is inset 8 px at both ends, matching the separators' 8 px margins.
-            e.Graphics.DrawLine(new Pen(BorderC), 8, y, e.Item.Width - 8, y);
+            using var pen = new Pen(BorderC);
+            e.Graphics.DrawLine(pen, 8, y, e.Item.Width - 8, y);
         }
 
         protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)

@@ -253,7 +253,7 @@ public class HistoryService
         return fields.ToArray();
     }
 
-    private static string CsvEscape(string value)
+    internal static string CsvEscape(string value)
     {
         // Only values with a comma or a quote are wrapped, and inner quotes are doubled. Example:
         // a"b,c becomes "a""b,c".

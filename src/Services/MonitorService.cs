@@ -129,9 +129,16 @@ public class MonitorService : IDisposable
             // 3. Recon + alert — gate: only run if cooldown has expired
             bool shouldRecon = ReconIsStale(vm.Host, config.AlertCooldownMinutes);
             // An email needs both the host cooldown and the hourly limit; when the cooldown
-            // blocks, the rate limit is not checked.
-            bool shouldEmail = _alertService.CheckCooldown(vm.Host, config.AlertCooldownMinutes)
-                            && _alertService.CheckRateLimit(config.MaxAlertsPerHour);
+            // blocks, the rate limit is not checked. The email is recorded as it passes, under
+            // one lock, so checks running at the same time and later cycles count it while it
+            // is still being sent.
+            bool shouldEmail;
+            lock (_alertService)
+            {
+                shouldEmail = _alertService.CheckCooldown(vm.Host, config.AlertCooldownMinutes)
+                           && _alertService.CheckRateLimit(config.MaxAlertsPerHour);
+                if (shouldEmail) _alertService.RecordAlert(vm.Host);
+            }
 
             // Recon has its own cooldown, so it can run while the email is held back, and the
             // reverse.
@@ -219,11 +226,10 @@ public class MonitorService : IDisposable
                     targetConfig, pingResult, recon, config)
                     .ConfigureAwait(false);
 
-                // Only a successful send is recorded with the alert service and counted on the
-                // target.
+                // The alert service recorded this email when it was started; only a successful
+                // send is counted on the target.
                 if (sent)
                 {
-                    _alertService.RecordAlert(vm.Host);
                     System.Windows.Application.Current?.Dispatcher?.Invoke(() =>
                         vm.AlertsSent++);
                     AlertFired?.Invoke(vm.Name, "ALERT", vm.AlertReason,
@@ -254,7 +260,9 @@ public class MonitorService : IDisposable
     public void ForceRecon(ViewModels.TargetViewModel vm, MonitorConfig config)
     {
         // Skips both cooldowns and always tries an email, using the last values shown on the
-        // target. When stopped, it uses a fresh token that is never cancelled.
+        // target; the email is recorded as it starts, as a scheduled one is. When stopped, it
+        // uses a fresh token that is never cancelled.
+        _alertService.RecordAlert(vm.Host);
         _ = RunReconAndAlertAsync(vm,
             new PingResult { Host = vm.Host,
                              PacketLossPercent = vm.PacketLossPercent,

@@ -17,8 +17,8 @@ public class PingService
         int    timeoutMs  = 1000,
         CancellationToken ct = default)
     {
-        // PacketsSent is the requested count, so pings skipped by cancellation count as lost.
-        // Example: 20 requested, cancelled after 5 replies, gives 75% loss.
+        // PacketsSent is the requested count. A cancelled check throws rather than count the
+        // pings it skipped as lost, so a stopped monitor records no false loss.
         var result = new PingResult
         {
             Host       = host,
@@ -31,7 +31,7 @@ public class PingService
 
         for (int i = 0; i < count; i++)
         {
-            if (ct.IsCancellationRequested) break;
+            ct.ThrowIfCancellationRequested();
             try
             {
                 // Each ping waits up to the timeout, plus a 100 ms gap, so 20 pings can take about

@@ -93,9 +93,10 @@ public partial class AboutView : UserControl
                       $"\"ValvaNo - Packet Loss Detection and Monitoring\" " +
                       $"&& sc start {ServiceName}";
 
-            // The message below depends only on the elevated process launching without an
-            // exception. sc's exit code is not read.
-            RunElevated("cmd.exe", cmd);
+            // The chain's exit code is the first failing sc's, so success is shown only when sc
+            // created and started the service within RunElevated's wait.
+            if (!RunElevated("cmd.exe", cmd))
+                throw new InvalidOperationException("sc did not create and start the service.");
 
             MessageBox.Show(
                 $"Service '{ServiceName}' installed and started.\n\n" +
@@ -125,7 +126,8 @@ public partial class AboutView : UserControl
         {
             // A single & lets delete run even when stop fails, for example when the service is
             // already stopped.
-            RunElevated("cmd.exe", $"/c sc stop {ServiceName} & sc delete {ServiceName}");
+            if (!RunElevated("cmd.exe", $"/c sc stop {ServiceName} & sc delete {ServiceName}"))
+                throw new InvalidOperationException("sc did not delete the service.");
             MessageBox.Show("Service removed.", "Done",
                 MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -255,9 +257,9 @@ public partial class AboutView : UserControl
     /// <summary>
     /// The "runas" verb only works with UseShellExecute = true. If the UAC prompt is declined,
     /// Process.Start throws, and callers report that as a failure. The wait is capped at 15 s on
-    /// the UI thread; a timeout returns silently.
+    /// the UI thread; true means the command exited with code 0 within it.
     /// </summary>
-    private static void RunElevated(string fileName, string arguments)
+    private static bool RunElevated(string fileName, string arguments)
     {
         var psi = new ProcessStartInfo(fileName, arguments)
         {
@@ -265,6 +267,7 @@ public partial class AboutView : UserControl
             Verb            = "runas",
             CreateNoWindow  = false,
         };
-        Process.Start(psi)?.WaitForExit(15_000);
+        using var process = Process.Start(psi);
+        return process != null && process.WaitForExit(15_000) && process.ExitCode == 0;
     }
 }

@@ -198,14 +198,9 @@ public partial class HistoryView : UserControl
 
     private void UpdateSummaryCards()
     {
-        string? target = TargetFilter?.SelectedItem?.ToString();
-        if (target == "All Targets") target = null;
-
-        // The cards re-filter by exact TargetName only. Entries that matched the grid through the
-        // host fallback are listed but not counted here.
-        var view = string.IsNullOrWhiteSpace(target)
-            ? _filteredEntries
-            : _filteredEntries.Where(r => r.TargetName == target).ToList();
+        // The cards count the grid's own filtered entries, so rows that matched the target
+        // through its host are counted too.
+        var view = _filteredEntries;
 
         TxtTotalChecks.Text = view.Count.ToString("N0");
         TxtAlerts.Text = view.Count(r => r.Status == "ALERT").ToString();
@@ -322,12 +317,14 @@ public partial class HistoryView : UserControl
         {
             string header = "timestamp,target_name,host,status,packet_loss_pct,latency_avg_ms,latency_min_ms,latency_max_ms,packets_sent,packets_received,alert_sent";
             // This exports the whole filtered list, not just the visible page. A null latency
-            // formats as an empty field.
-            IEnumerable<string> rows = _filteredEntries.Select(r =>
-                $"{r.Timestamp},{r.TargetName},{r.Host}," +
+            // formats as an empty field. As in history.csv, numbers use the invariant culture and
+            // a name or host with a comma or a quote is quoted.
+            IEnumerable<string> rows = _filteredEntries.Select(r => string.Create(
+                System.Globalization.CultureInfo.InvariantCulture,
+                $"{r.Timestamp},{HistoryService.CsvEscape(r.TargetName)},{HistoryService.CsvEscape(r.Host)}," +
                 $"{r.Status},{r.PacketLossPct:F1}," +
                 $"{r.LatencyAvgMs:F1},{r.LatencyMinMs:F1},{r.LatencyMaxMs:F1}," +
-                $"{r.PacketsSent},{r.PacketsReceived},{(r.AlertSent ? "Yes" : "No")}");
+                $"{r.PacketsSent},{r.PacketsReceived},{(r.AlertSent ? "Yes" : "No")}"));
 
             File.WriteAllLines(dlg.FileName, new[] { header }.Concat(rows));
             MessageBox.Show($"Exported {_filteredEntries.Count} events to:\n{dlg.FileName}",

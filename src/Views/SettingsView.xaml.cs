@@ -77,8 +77,9 @@ public partial class SettingsView : UserControl
         {
             var cfg = _vm.Config;
 
-            // Targets + Recipients
-            cfg.Targets    = _targets.ToList();
+            // Targets + Recipients. The config gets copies, so later edits in the grid stay
+            // unsaved until the next Save, and Cancel can discard them.
+            cfg.Targets    = _targets.Select(t => t.Clone()).ToList();
             cfg.Recipients = _recipients.ToList();
 
             // SMTP

@@ -23,4 +23,14 @@ public class PingServiceTests
         Assert.NotNull(result.Error);
         Assert.Null(result.LatencyAvgMs);
     }
+
+    [Fact]
+    public async Task Stopping_the_monitor_mid_check_gives_no_result_to_record()
+    {
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => new PingService().PingAsync("127.0.0.1", 3, 1000, cts.Token));
+    }
 }
