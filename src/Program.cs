@@ -57,13 +57,13 @@ namespace PacketlossMonitor
             try
             {
                 // The service runs the engine alone, without the window or tray.
-                var config        = new ConfigService(null);
+                var configService = new ConfigService(null);
                 var alertService  = new AlertService();
                 var historyService= new HistoryService(null);
 
                 _monitorService = new MonitorService(alertService, historyService);
 
-                MonitorConfig loadedConfig = config.Load();
+                MonitorConfig loadedConfig = configService.Load();
 
                 var targets = loadedConfig.Targets
                     .Select(t => new TargetViewModel

@@ -206,33 +206,32 @@ public partial class TargetCompareWindow : Window
             });
 
             // Build area polygon and polyline points
-            var fillPoints  = new PointCollection(n);
-            PointCollection fillPoints2;
+            var linePoints = new PointCollection(n);
 
             for (int i = 0; i < n; i++)
             {
                 double x = i * w / (n - 1);
                 double y = h - (history[i].LatencyMs / globalMax * h);
                 y = Math.Max(1, Math.Min(h - 1, y));
-                fillPoints.Add(new Point(x, y));
+                linePoints.Add(new Point(x, y));
             }
 
             // This is a copy of the line's points closed down to the baseline, right corner first
             // and then left, so the area does not cross itself. The polyline keeps the uncopied
             // points, so its stroke does not run along the bottom.
-            fillPoints2 = new PointCollection(fillPoints) { new Point(w, h), new Point(0, h) };
+            var fillPoints = new PointCollection(linePoints) { new Point(w, h), new Point(0, h) };
 
             // The fill is added before the line, so the line renders on top.
             CompareLatencyCanvas.Children.Add(new System.Windows.Shapes.Polygon
             {
-                Points = fillPoints2,
+                Points = fillPoints,
                 Fill = new SolidColorBrush(Color.FromArgb(0x18, entry.Color.R, entry.Color.G, entry.Color.B)),
                 Stroke = Brushes.Transparent,
             });
 
             CompareLatencyCanvas.Children.Add(new System.Windows.Shapes.Polyline
             {
-                Points = fillPoints,
+                Points = linePoints,
                 Stroke = new SolidColorBrush(entry.Color),
                 StrokeThickness = 2,
             });
