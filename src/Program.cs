@@ -47,7 +47,7 @@ namespace PacketlossMonitor
             AutoLog        = true;
             // The log file sits in the executable's base directory, not the service's working
             // directory.
-            _logPath       = Path.Combine(AppDomain.CurrentDomain.BaseDirectory!, "monitor.log");
+            _logPath       = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "monitor.log");
         }
 
         protected override void OnStart(string[] args)

@@ -34,10 +34,8 @@ public partial class DashboardView : UserControl
 
         var owner  = Window.GetWindow(this);
         // The window gets the live Targets collection. The owner keeps it above the main window.
-        var window = new TargetCompareWindow(_viewModel.Targets, owner)
-        {
-            // Non-modal so user can interact with main window simultaneously
-        };
+        var window = new TargetCompareWindow(_viewModel.Targets, owner);
+        // Non-modal so user can interact with main window simultaneously
         window.Show();
     }
 }

@@ -78,8 +78,7 @@ public partial class HistoryView : UserControl
         {
             // Matching also by the configured host keeps entries that were recorded under the host
             // string. If no configured target has this name, only exact name matches remain.
-            var targetCfg2 = _vm.Config.Targets.FirstOrDefault(t => t.Name == target);
-            string? targetHost = targetCfg2?.Host;
+            string? targetHost = _vm.Config.Targets.FirstOrDefault(t => t.Name == target)?.Host;
             q = q.Where(r =>
                 r.TargetName == target ||
                 (targetHost != null && (r.TargetName == targetHost || r.Host == targetHost)));
