@@ -33,11 +33,10 @@ namespace PacketlossMonitor
             _viewModel = viewModel;
             _mainWindow = mainWindow;
 
-            // These fill colours match StatusOk, StatusWarning and StatusAlert, so the tray dot
-            // and the menu rows agree.
-            _iconOk      = CreateAppIcon(Color.FromArgb(0x3F, 0xB9, 0x50));
-            _iconWarning = CreateAppIcon(Color.FromArgb(0xD2, 0x99, 0x22));
-            _iconAlert   = CreateAppIcon(Color.FromArgb(0xF8, 0x51, 0x49));
+            // The dots use the menu rows' status colours, so the tray dot and the menu rows agree.
+            _iconOk      = CreateAppIcon(StatusOk);
+            _iconWarning = CreateAppIcon(StatusWarning);
+            _iconAlert   = CreateAppIcon(StatusAlert);
 
             _notifyIcon = new NotifyIcon
             {
@@ -289,7 +288,7 @@ namespace PacketlossMonitor
                 catch
                 {
                     // Fallback: dark background if logo fails to load
-                    g.Clear(Color.FromArgb(0x0D, 0x11, 0x17));
+                    g.Clear(MenuBg);
                 }
 
                 // Draw colored status dot bottom-right corner
@@ -300,7 +299,7 @@ namespace PacketlossMonitor
                 int y = 32 - dotSize - 1;
 
                 // Dark border around dot
-                using var borderBrush = new SolidBrush(Color.FromArgb(0x0D, 0x11, 0x17));
+                using var borderBrush = new SolidBrush(MenuBg);
                 g.FillEllipse(borderBrush, x - 1, y - 1, dotSize + 2, dotSize + 2);
 
                 // Status-color fill

@@ -200,7 +200,7 @@ public class HistoryService
         try
         {
             var parts = SplitCsv(line);
-            if (parts.Length < 11) return null;
+            if (parts.Length < Headers.Length) return null;
             // A number that does not parse becomes 0 for loss and counts, or null for latency, so
             // the row is kept.
             return new HistoryEntry
